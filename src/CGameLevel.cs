@@ -70,7 +70,7 @@ namespace ScaryGame
 				Simulator.RemoveBody( demoCollisionModel );
 			}
 			
-			API.LayerManager.OpenLayer( "PurchaseConfirmationDialog" );
+			Engine.Gui.API.LayerManager.OpenLayer( "PurchaseConfirmationDialog" );
 		}
 
 		protected override void OnEnterPlayingState()
@@ -82,7 +82,7 @@ namespace ScaryGame
 		{
 			base.OnEnterFinishingState();
 
-			API.LayerManager.OpenLayer( "BlackScreen" );
+			Engine.Gui.API.LayerManager.OpenLayer( "BlackScreen" );
 		}
 
 		protected override void OnEnterResultsState()

@@ -69,7 +69,7 @@ namespace ScaryGame
 			// attack timer.
 			Reset();
 
-			RegisterAnimationEventHandlers( (int)EAnimation.Attack, AttackAnimationEventHandler, AttackAnimationEventHandler );
+			RegisterAnimationEventHandlers( (int)EAnimationId.Attack, AttackAnimationEventHandler, AttackAnimationEventHandler );
 
 			// Register sub states
 			SubStateMachine.AddState( new TState( (int)ESubState.Hidden, OnEnterHiddenSubState, OnLoopHiddenSubState, OnLeaveHiddenSubState ) );
@@ -176,7 +176,7 @@ namespace ScaryGame
 			SubStateMachine.End();
 
 			ResetLinearVelocity();
-			PlayAnimation( (int)EAnimation.Walk, false );
+			PlayAnimation( (int)EAnimationId.Walk, false );
 		}
 
 		protected override void OnEnterFinishedState()
@@ -228,7 +228,7 @@ namespace ScaryGame
 
 		private void OnEnterStalkSubState()
 		{ 
-			PlayAnimation( (int)EAnimation.Walk, false );
+			PlayAnimation( (int)EAnimationId.Walk, false );
 				
 			// Teleport to the target as a function of the player's game progress
 			float distance = CMath.Lerp( mStalkDistanceMin, mStalkDistanceMax, 1.0f - mLocalCharacterData.mLevelProgress );
@@ -310,9 +310,9 @@ namespace ScaryGame
 				Position = PathFinder.EndPoint - PathFinder.WalkDirection * CharacterParams.BotParams.AttackDistance;
 			}
 
-			PlayAnimation( (int)EAnimation.Attack, false );
+			PlayAnimation( (int)EAnimationId.Attack, false );
 			
-			CGameCharacter closestCharacter = API.World.GetEntityAs<CGameCharacter>( mLocalCharacterData.mEntityId );
+			CGameCharacter closestCharacter = Engine.Logic.API.World.GetEntityAs<CGameCharacter>( mLocalCharacterData.mEntityId );
 			if ( closestCharacter != null )
 			{
 				// Freezes the player looking at the ghost's head for the scare.
@@ -355,7 +355,7 @@ namespace ScaryGame
 
 				case 1:
 				{
-					CGameCharacter closestCharacter = API.World.GetEntityAs<CGameCharacter>( mLocalCharacterData.mEntityId );
+					CGameCharacter closestCharacter = Engine.Logic.API.World.GetEntityAs<CGameCharacter>( mLocalCharacterData.mEntityId );
 					if ( closestCharacter != null )
 					{
 						closestCharacter.IncreaseDamage( CharacterParams.BotParams.AttackDamage );

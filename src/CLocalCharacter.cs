@@ -115,9 +115,9 @@ namespace ScaryGame {
 				mRumbleEnabled = profileData.RumbleEnabled;
 			}
 
-			AddSoundSource((int) ESoundSource.Footstep, "PlayerFootStep");
-			AddSoundSource((int) ESoundSource.Breathing, "PlayerBreathing");
-			AddSoundSource((int) ESoundSource.HeartBeat, "HeartBeat");
+			AddSoundSource((int) ESoundId.FootStep, "PlayerFootStep");
+			AddSoundSource((int) ESoundId.Breathing, "PlayerBreathing");
+			AddSoundSource((int) ESoundId.HeartBeat, "HeartBeat");
 		}
 
 		public override void Release() {
@@ -138,15 +138,15 @@ namespace ScaryGame {
 			if (profileData != null && CharacterTemplate != null) {
 				int xSensitivity = profileData.AimingSensitivityX;
 				switch (xSensitivity) {
-					case (int) CProfileData.ESensitivity.High: retval.X *= CharacterTemplate.LookSensitivityFactor.X; break;
-					case (int) CProfileData.ESensitivity.Low: retval.X /= CharacterTemplate.LookSensitivityFactor.X; break;
+					case (int) EAimingSensitivity.High: retval.X *= CharacterTemplate.LookSensitivityFactor.X; break;
+					case (int) EAimingSensitivity.Low: retval.X /= CharacterTemplate.LookSensitivityFactor.X; break;
 					default: break;
 				}
 
 				int ySensitivity = profileData.AimingSensitivityY;
 				switch (ySensitivity) {
-					case (int) CProfileData.ESensitivity.High: retval.Y *= CharacterTemplate.LookSensitivityFactor.Y; break;
-					case (int) CProfileData.ESensitivity.Low: retval.Y /= CharacterTemplate.LookSensitivityFactor.Y; break;
+					case (int) EAimingSensitivity.High: retval.Y *= CharacterTemplate.LookSensitivityFactor.Y; break;
+					case (int) EAimingSensitivity.Low: retval.Y /= CharacterTemplate.LookSensitivityFactor.Y; break;
 					default: break;
 				}
 			}
@@ -424,7 +424,7 @@ namespace ScaryGame {
 		}
 
 		private void PlaySounds(float velocity) {
-			CSource sound = GetSoundSource((int) ESoundSource.Footstep);
+			CSource sound = GetSoundSource((int) ESoundId.FootStep);
 			if (sound != null && velocity > 0.0f) {
 				float baseVelocity = 1.0f;
 				// The step gap is the inverse of speed; at 2 units/s a new step may start 0.5 s
@@ -440,7 +440,7 @@ namespace ScaryGame {
 				}
 			}
 
-			sound = GetSoundSource((int) ESoundSource.Breathing);
+			sound = GetSoundSource((int) ESoundId.Breathing);
 			if (sound != null && mEndurance < 1.0f) {
 				// Lower endurance means shorter pauses between breaths and a louder sound; the
 				// volume never goes below 0.1.
@@ -453,7 +453,7 @@ namespace ScaryGame {
 				}
 			}
 			
-			sound = GetSoundSource((int) ESoundSource.HeartBeat);
+			sound = GetSoundSource((int) ESoundId.HeartBeat);
 			if (mEndurance < 1.0f && sound != null && sound.IsStopped) {
 				sound.Volume = CMath.Max(1.0f - mEndurance, 0.1f);
 				sound.Play();

@@ -23,11 +23,12 @@ namespace ScaryGame
 
 	public enum EAnimationId
 	{
-		Idle = 1,
+		Idle1 = 1,
 		Walk,
 		Run,
 		Attack,
 		Stalk,
+		Idle2,
 	}
 
 	public enum EGameMode
@@ -35,6 +36,12 @@ namespace ScaryGame
 		SinglePlayerEasy = 1,
 		SinglePlayerMedium,
 		SinglePlayerHard,
+	}
+
+	public enum EMaterial
+	{
+		Player = 1,
+		DemoSensor,
 	}
 
 	public enum ESoundId

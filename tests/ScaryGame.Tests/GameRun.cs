@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ScaryGame.Tests
+{
+	/// <summary>
+	/// Runs the program as it starts, with typed input and its printed output; a hook runs test
+	/// code when the host reads its marker line (a comment line, which the host skips).
+	/// </summary>
+	internal static class GameRun
+	{
+		public static string SaveFolder { get { return Path.Combine(AppContext.BaseDirectory, "Saves"); } }
+
+		public static void ClearSaves()
+		{
+			if (Directory.Exists(SaveFolder))
+			{
+				Directory.Delete(SaveFolder, true);
+			}
+		}
+
+		public static string Run(string input, params (string Marker, Action Action)[] hooks)
+		{
+			TextReader oldIn = Console.In;
+			TextWriter oldOut = Console.Out;
+			StringWriter output = new StringWriter();
+			try
+			{
+				Console.SetIn(new HookReader(input, hooks));
+				Console.SetOut(output);
+				typeof(CMainMenu).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
+			}
+			finally
+			{
+				Console.SetIn(oldIn);
+				Console.SetOut(oldOut);
+			}
+			return output.ToString();
+		}
+
+		private class HookReader : TextReader
+		{
+			private readonly Queue<string> mLines;
+			private readonly (string Marker, Action Action)[] mHooks;
+
+			public HookReader(string input, (string, Action)[] hooks)
+			{
+				mLines = new Queue<string>(input.Split('\n'));
+				mHooks = hooks;
+			}
+
+			public override string ReadLine()
+			{
+				if (mLines.Count == 0)
+				{
+					return null;
+				}
+				string line = mLines.Dequeue().Trim();
+				foreach ((string marker, Action action) in mHooks)
+				{
+					if (line == marker)
+					{
+						action();
+					}
+				}
+				return line;
+			}
+		}
+	}
+}
