@@ -400,6 +400,9 @@ namespace ScaryGame {
 
 		protected override void StoreLevelResultsInProfile(int levelIndex, bool success) {
 			CProfileData profileData = GetProfileData();
+			if (profileData != null && success) {
+				profileData.LevelReached = CMath.Max(profileData.LevelReached, levelIndex + 1);
+			}
 		}
 
 		protected override void SubmitScores(bool success) {

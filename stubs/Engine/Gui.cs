@@ -96,7 +96,11 @@ namespace Engine.Gui
 		public StringBuilder Text
 		{
 			get { return mText; }
-			set { mText = new StringBuilder(value != null ? value.ToString() : ""); Print(": \"" + mText + "\""); }
+			set
+			{
+				string text = value != null ? value.ToString() : "";
+				if (text != mText.ToString()) { mText = new StringBuilder(text); Print(": \"" + text + "\""); }
+			}
 		}
 
 		internal override string Describe()

@@ -23,6 +23,18 @@ namespace ScaryGame.Tests
 			}
 		}
 
+		/// <summary>Asserts that the parts stand in the output in this order.</summary>
+		public static void InOrder(string output, params string[] parts)
+		{
+			int at = 0;
+			foreach (string part in parts)
+			{
+				int found = output.IndexOf(part, at, StringComparison.Ordinal);
+				Assert.True(found >= 0, "Not found in order: " + part + "\n--- after ---\n" + output.Substring(at));
+				at = found + part.Length;
+			}
+		}
+
 		public static string Run(string input, params (string Marker, Action Action)[] hooks)
 		{
 			TextReader oldIn = Console.In;
