@@ -1,6 +1,11 @@
 using System.Text.RegularExpressions;
 using Engine;
+using Engine.Graphics;
+using Engine.Graphics.API;
+using Engine.Input;
+using Engine.Input.API;
 using Engine.Logic.API;
+using Engine.Physics.API;
 using Xunit;
 
 namespace ScaryGame.Tests
@@ -14,6 +19,14 @@ namespace ScaryGame.Tests
 		private static (string, System.Action) Place(string marker, float x, float z)
 		{
 			return (marker, () => Player.Position = new TVector3(x, 0, z));
+		}
+
+		private static IFirstPersonShooterCamera Camera { get { return CameraManager.GetCamera<IFirstPersonShooterCamera>("FirstPerson"); } }
+
+		/// <summary>Places the player and turns it to look along +Z.</summary>
+		private static (string, System.Action) PlaceNorth(string marker, float x, float z)
+		{
+			return (marker, () => { Player.Position = new TVector3(x, 0, z); Camera.LookHorizontal(new TAngle(), false); });
 		}
 
 		[Fact]
@@ -51,6 +64,90 @@ namespace ScaryGame.Tests
 			// The level reached is saved with the profile and loaded at the next start.
 			GameRun.Run("");
 			Assert.Equal(2, Engine.Input.API.ControllerManager.GetProfileData<CProfileData>(Engine.Input.EControllerId.One).LevelReached);
+		}
+	
+		[Fact]
+		public void PlayerWalksRunsLooksAndChangesCamera()
+		{
+			float lightY = 0, bob = 0;
+			string output = GameRun.Run(kStartDemo + "#north\nkey W down\nwait 0.2\n#bob\nwait 0.8\nkey Space down\nwait 1\n#light\nkey Space up\nkey W up\nwait 0.1\nmouse left down\nmouse 30 0\nmouse 0 30\nwait 0.1\n#look\nkey Tab\nkey W down\nwait 0.5\n",
+				PlaceNorth("#north", 0, -15), ("#bob", () => bob = Camera.Position.Y), ("#light", () => lightY = SceneManager.GetLight("FlashLight").Transform.Forward.Y),
+				("#look", () => Assert.True(Camera.LookAtVector.Y < -0.05f)));
+
+			// Walking covers 2 units a second, running 5.
+			GameRun.InOrder(output, "Player at (0.00, 0.00, -12.93) heading 0\n", "rumble right 0.15 for 0 ms\n",
+				"Player at (0.00, 0.00, -7.87) heading 0\n", "rumble right off\n", "Player at (0.00, 0.00, -7.70) heading 0\n", "Player at (0.00, 0.00, -7.70) heading -11\n",
+				"camera Free\n", "Player at (0.00, 0.00, -7.70) heading 0\n");
+			Assert.Contains("sound PlayerFootStep\n", output);
+			// The camera bobs while walking; the flashlight points down while running.
+			Assert.InRange(bob, 1.62f, 1.65f);
+			Assert.InRange(lightY, -0.6f, -0.4f);
+		}
+
+		[Fact]
+		public void InvertedYAxisLooksUpWhereTheMouseLooksDown()
+		{
+			float lookY = 0;
+			GameRun.Run("#invert\n" + kStartDemo + "mouse left down\nmouse 0 30\n#look\n",
+				("#invert", () => ControllerManager.GetProfileData<CProfileData>(EControllerId.One).InvertYAxis = 1), ("#look", () => lookY = Camera.LookAtVector.Y));
+
+			Assert.True(lookY > 0.05f);
+		}
+
+		[Fact]
+		public void EnduranceDrainsWhileRunningAndComesBack()
+		{
+			string output = GameRun.Run(kStartDemo + "#north\nkey Space down\nkey W down\nwait 2\n#run\nwait 1\nkey W up\nkey Space up\nwait 5\n",
+				PlaceNorth("#north", 0, -19), PlaceNorth("#run", 0, -19));
+
+			System.Collections.Generic.List<float> beats = new System.Collections.Generic.List<float>();
+			foreach (Match m in Regex.Matches(output, @"sound HeartBeat volume ([\d.]+)"))
+			{
+				beats.Add(float.Parse(m.Groups[1].Value));
+			}
+			int peak = beats.IndexOf(System.Linq.Enumerable.Max(beats));
+			Assert.True(peak > 2 && peak < beats.Count - 2);
+			Assert.True(beats[0] < beats[peak] && beats[beats.Count - 1] < beats[peak]);
+			// Full speed (5 a second) while endurance is above 0.5; in the third second it falls toward walking speed.
+			GameRun.InOrder(output, "Player at (0.00, 0.00, -8.83) heading 0\n", "Player at (0.00, 0.00, -14.16) heading 0\n");
+		}
+
+		[Fact]
+		public void DemoSensorOffersThePurchaseAndAPurchaseOpensTheBarrier()
+		{
+			string output = GameRun.Run(kStartDemo + "#sensor\nwait 0.1\npad Y\nwait 0.5\npad Y\n#barrier\nkey W down\nwait 1\nkey W up\n#buy\nkey Enter\nkey W down\nwait 1\n",
+				Place("#sensor", 0, 8), PlaceNorth("#barrier", 0, 9), ("#buy", CPlatform.Purchase));
+
+			GameRun.InOrder(output, "PlayerDisplay.Purchase shown\n", "marketplace for One: not purchased\n", "PlayerDisplay.Purchase hidden\n",
+				"Player at (0.00, 0.00, 9.60)", "open PurchaseConfirmationDialog\n", "close PurchaseConfirmationDialog\n", "Player at (0.00, 0.00, 11.67)");
+			Assert.Single(Regex.Matches(output, "marketplace"));
+			Assert.Single(Regex.Matches(output, "Purchase shown"));
+		}
+
+		[Fact]
+		public void PurchasedGameLoadsWithoutTheDemoBarrier()
+		{
+			bool blocked = true;
+			string output = GameRun.Run("#buy\nkey Enter\nkey Enter\nkey Down\nkey Enter\n#sensor\nwait 0.1\n#ray\n",
+				("#buy", CPlatform.Purchase), Place("#sensor", 0, 8),
+				("#ray", () => blocked = Simulator.CollisionDetector.RayIntersectsAnything(new TVector3(0, 1, 8), new TVector3(0, 0, 1), 5)));
+
+			Assert.Contains("LoadingScreen.Description \"Medium: find 3 Bibles\"\nlevel Medium Loading\n", output);
+			Assert.DoesNotContain("Purchase shown", output);
+			Assert.False(blocked);
+		}
+
+		[Fact]
+		public void PauseHoldsTheLevelAppliesOptionsOnResumeAndQuitReturnsToTheMenu()
+		{
+			string output = GameRun.Run(kStartDemo + "#north\nkey Escape\nkey W down\nwait 1\nkey W up\nkey Enter\nkey Down\nkey Down\nkey Down\nkey Right\nkey Escape\nkey Escape\nmouse left down\nmouse 30 0\nwait 0.1\npad Start\nkey Down\nkey Enter\n",
+				PlaceNorth("#north", 0, -15));
+
+			GameRun.InOrder(output, "open PauseMenu\n", "Player at (0.00, 0.00, -15.00) heading ", "open OptionsScreen\n", "OptionsScreen.AimingSensitivityX = High\n",
+				"close OptionsScreen\nprofile Player saved\nclose PauseMenu\n", "Player at (0.00, 0.00, -15.00) heading -23\n",
+				"open PauseMenu\n", "PauseMenu focus Quit\nclose PlayerDisplay\nclose SinglePlayerGameMode\nopen SinglePlayerMenu\n", "close PauseMenu\n");
+			Assert.DoesNotContain("FootStep", output);
+			GameRun.ClearSaves();
 		}
 	}
 }
