@@ -296,9 +296,9 @@ namespace Engine.Games.Action
 
 	public class CCharacterManager
 	{
-		protected CLevelParams LevelParams { get; private set; }
+		private readonly CLevelParams mLevelParams;
 
-		public CCharacterManager(CLevelParams param) { LevelParams = param; }
+		public CCharacterManager(CLevelParams param) { mLevelParams = param; }
 
 		protected virtual Matrix GetStartingPosition(CCharacterParams characterParams, int index, int numCharacters, CArena arena)
 		{
@@ -308,7 +308,7 @@ namespace Engine.Games.Action
 		/// <summary>Creates the level's characters, each of its template's class, at its starting position.</summary>
 		internal List<CCharacter> CreateCharacters(CArena arena, CArray<TSharedCharacterData> sharedData)
 		{
-			List<XElement> elements = LevelParams.Element.Elements("Character").ToList();
+			List<XElement> elements = mLevelParams.Element.Elements("Character").ToList();
 			List<CCharacter> characters = new List<CCharacter>();
 			int localIndex = 0;
 			for (int i = 0; i < elements.Count; ++i)
@@ -323,7 +323,7 @@ namespace Engine.Games.Action
 					EntityId = i + 1,
 					Owner = Host.Attr(e, "Owner") == "Player" ? CCharacterParams.EOwner.Player : CCharacterParams.EOwner.Bot,
 					Template = template,
-					CustomLevelProperties = LevelParams.GetCustomProperties(),
+					CustomLevelProperties = mLevelParams.GetCustomProperties(),
 					SharedData = sharedData,
 					BotParams = bot == null ? new TBotParams() : new TBotParams
 					{
@@ -331,8 +331,8 @@ namespace Engine.Games.Action
 						HitDistance = Host.FloatAttr(bot, "HitDistance"),
 						AttackDamage = Host.FloatAttr(bot, "AttackDamage"),
 					},
-					GameModeId = LevelParams.GameModeId,
-					StageId = LevelParams.StageId,
+					GameModeId = mLevelParams.GameModeId,
+					StageId = mLevelParams.StageId,
 				};
 				param.PublishScores = param.Owner == CCharacterParams.EOwner.Player;
 				param.LocalIndex = param.PublishScores ? localIndex++ : -1;

@@ -50,7 +50,7 @@ namespace Engine
 		public const int MillisecondsInSecond = 1000;
 	}
 
-	public struct TTime : IComparable<TTime>
+	public struct TTime
 	{
 		private double mMilliseconds;
 
@@ -74,8 +74,6 @@ namespace Engine
 			minutes = (int)(total / 60 % 60);
 			seconds = (int)(total % 60);
 		}
-
-		public int CompareTo(TTime other) { return mMilliseconds.CompareTo(other.mMilliseconds); }
 
 		public static TTime operator +(TTime a, TTime b) { return FromMilliseconds(a.mMilliseconds + b.mMilliseconds); }
 		public static TTime operator -(TTime a, TTime b) { return FromMilliseconds(a.mMilliseconds - b.mMilliseconds); }
@@ -222,9 +220,8 @@ namespace Engine
 		public int Size { get { return mItems.Count; } }
 		public T Get(int index) { return mItems[index]; }
 		public bool ValidIndex(int index) { return index >= 0 && index < mItems.Count; }
-		public void Add(T item) { mItems.Add(item); }
-		public void Set(int index, T item) { mItems[index] = item; }
-		public void Clear() { mItems.Clear(); }
+		internal void Add(T item) { mItems.Add(item); }
+		internal void Set(int index, T item) { mItems[index] = item; }
 	}
 
 	/// <summary>Named values read from the data's Property elements; a missing one reads as zero or null.</summary>

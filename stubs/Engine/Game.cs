@@ -130,7 +130,7 @@ namespace Engine.Games
 
 namespace Engine.Games.API
 {
-	public struct TScore
+	internal struct TScore
 	{
 		public string Name;
 		public int Score;
@@ -261,8 +261,6 @@ namespace Engine.Games.Action
 			Keys key;
 			Buttons button;
 			float x = 0.0f, y = 0.0f;
-			bool numbers = w.Length == 3 && float.TryParse(w[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x)
-				&& float.TryParse(w[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y);
 			string mode = w.Length == 3 ? w[2] : null;
 			if (w[0] == "key" && w.Length >= 2 && Enum.TryParse(w[1], true, out key) && Enum.IsDefined(key) && (w.Length == 2 || mode == "down" || mode == "up"))
 			{
@@ -272,9 +270,7 @@ namespace Engine.Games.Action
 			{
 				Hold(mNow.ButtonsDown, button, mode);
 			}
-			else if (w[0] == "stick" && w.Length == 4 && (w[1] == "left" || w[1] == "right")
-				&& float.TryParse(w[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x)
-				&& float.TryParse(w[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y))
+			else if (w[0] == "stick" && w.Length == 4 && (w[1] == "left" || w[1] == "right") && Number(w[2], out x) && Number(w[3], out y))
 			{
 				TVector2 stick = new TVector2(Math.Clamp(x, -1.0f, 1.0f), Math.Clamp(y, -1.0f, 1.0f));
 				if (w[1] == "left") mNow.LeftStick = stick; else mNow.RightStick = stick;
@@ -285,12 +281,12 @@ namespace Engine.Games.Action
 				mNow.MouseLeft = mode == "down";
 				Frame();
 			}
-			else if (w[0] == "mouse" && numbers)
+			else if (w[0] == "mouse" && w.Length == 3 && Number(w[1], out x) && Number(w[2], out y))
 			{
 				mNow.MouseMove = new TVector2(x, y);
 				Frame();
 			}
-			else if (w[0] == "wait" && w.Length == 2 && float.TryParse(w[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x))
+			else if (w[0] == "wait" && w.Length == 2 && Number(w[1], out x))
 			{
 				for (int i = Math.Max(1, (int)Math.Round(x * 30.0f)); i > 0; --i)
 				{
@@ -306,6 +302,11 @@ namespace Engine.Games.Action
 				return false;
 			}
 			return true;
+		}
+
+		private static bool Number(string text, out float value)
+		{
+			return float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
 		}
 
 		/// <summary>Down or up for a frame; with neither, down for one frame, then up for one.</summary>

@@ -280,7 +280,7 @@ namespace Engine.Gui
 	{
 		private readonly Dictionary<string, Action> mButtonCallbacks = new Dictionary<string, Action>();
 		private readonly Dictionary<string, Action<bool>> mFocusCallbacks = new Dictionary<string, Action<bool>>();
-		protected readonly Dictionary<string, Action<CSpinner, int>> mSpinnerCallbacks = new Dictionary<string, Action<CSpinner, int>>();
+		internal readonly Dictionary<string, Action<CSpinner, int>> mSpinnerCallbacks = new Dictionary<string, Action<CSpinner, int>>();
 		private CWindow mFocus;
 
 		public CMenu(CLayerParams param) : base(param) { }
@@ -425,7 +425,7 @@ namespace Engine.Gui.API
 			return layer;
 		}
 
-		public static bool IsLayerOpen(string name) { return GetOpenLayer(name) != null; }
+		internal static bool IsLayerOpen(string name) { return GetOpenLayer(name) != null; }
 
 		internal static CLayer GetOpenLayer(string name) { return sOpen.FirstOrDefault(l => l.Name == name); }
 

@@ -142,8 +142,6 @@ namespace Engine.Games.Action
 
 		public CLevel(CLevelParams param) { mParams = param; }
 
-		public EState State { get { return mState; } }
-
 		internal void Load(CGameMode mode)
 		{
 			mMode = mode;

@@ -45,7 +45,7 @@ namespace Engine.Logic
 		private TState mCurrent;
 
 		public TTime CurrentStateLoopTime { get; private set; }
-		public int CurrentStateId { get { return mCurrent != null ? mCurrent.Id : -1; } }
+		internal int CurrentStateId { get { return mCurrent != null ? mCurrent.Id : -1; } }
 
 		public void AddState(TState state) { mStates[state.Id] = state; }
 
@@ -136,17 +136,13 @@ namespace Engine.Physics
 		string Name { get; }
 	}
 
-	public interface ICollisionData
-	{
-		IBody Body { get; }
-	}
+	public interface ICollisionData { }
 
 	internal class CBox : IBody, ICollisionData
 	{
 		public string Name { get; set; }
 		public int Material;
 		public BoundingBox Box;
-		public IBody Body { get { return this; } }
 	}
 
 	/// <summary>A sphere that calls OnTrigger of the characters that enter it while it is enabled.</summary>
@@ -370,7 +366,6 @@ namespace Engine.Graphics
 		private TColor mEmissive = new TColor(1.0f);
 		public string Name;
 		public Matrix Transform { get; set; }
-		public Matrix World { get; private set; }
 
 		public bool Visible
 		{
@@ -378,7 +373,8 @@ namespace Engine.Graphics
 			set { if (mVisible != value) { mVisible = value; Host.Print("model " + Name + (value ? " shown" : " hidden")); } }
 		}
 
-		public void ApplyTransforms() { World = Transform; }
+		/// <summary>Nothing is drawn, so there is nothing to apply the transform to.</summary>
+		public void ApplyTransforms() { }
 
 		public void SetEmissiveColor(TColor color)
 		{

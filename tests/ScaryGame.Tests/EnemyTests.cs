@@ -6,32 +6,24 @@ using Engine.Graphics.API;
 using Engine.Logic.API;
 using Xunit;
 
+using static ScaryGame.Tests.GameRun;
+
 namespace ScaryGame.Tests
 {
 	public class EnemyTests
 	{
-		private const string kStartDemo = "key Enter\nkey Enter\n";
-
-		private static CLocalCharacter Player { get { return World.GetEntityAs<CLocalCharacter>(1); } }
 		private static CBotCharacter Demon { get { return World.GetEntityAs<CBotCharacter>(2); } }
 		private static CGhost Ghost { get { return World.GetEntityAs<CGhost>(3); } }
-		private static IFirstPersonShooterCamera Camera { get { return CameraManager.GetCamera<IFirstPersonShooterCamera>("FirstPerson"); } }
-
-		/// <summary>Places the player, looking along the given heading in degrees (0 is +Z).</summary>
-		private static (string, Action) Place(string marker, float x, float z, float heading)
-		{
-			return (marker, () => { Player.Position = new TVector3(x, 0, z); Camera.LookHorizontal(new TAngle(heading, TAngle.EUnits.Degrees), false); });
-		}
 
 		[Fact]
 		public void DemonHidesUntilABibleIsFoundThenChasesAttacksAndKills()
 		{
-			GameRun.ClearSaves();
+			ClearSaves();
 			float eye = 0;
-			string output = GameRun.Run(kStartDemo + "wait 1\n#centre\nwait 0.1\n#near\nwait 8\nwait 4\n#fallen\nkey Enter\n",
+			string output = Run(StartDemo + "wait 1\n#centre\nwait 0.1\n#near\nwait 8\nwait 4\n#fallen\nkey Enter\n",
 				Place("#centre", 0, 0, 0), Place("#near", -6, -13, -90), ("#fallen", () => eye = Camera.Position.Y));
 
-			GameRun.InOrder(output, "Demon at (0.00, -100.00, 0.00)\n", "sound Bible\n", "Demon plays Walk\n",
+			InOrder(output, "Demon at (0.00, -100.00, 0.00)\n", "sound Bible\n", "Demon plays Walk\n",
 				"Demon plays Run\nsound DemonRoarLong at ", "Demon plays Attack\nmodel FlashLightModel hidden\n",
 				"sound DemonRoarShort1 at ", "rumble left 1.00 for 200 ms\nsound DemonAttack at ", "rumble left 1.00 for 200 ms\nsound DemonAttack at ",
 				"level Medium Finishing\n", "light FlashLight diffuse (0.72, 0.25, 0.25)\n", "level Medium Results\n",
@@ -41,17 +33,17 @@ namespace ScaryGame.Tests
 			// The camera fell 0.9 from its eye height of 1.6 over the finishing seconds.
 			Assert.InRange(eye, 0.65f, 0.75f);
 			// No score is submitted for a lost level.
-			Assert.False(File.Exists(Path.Combine(GameRun.SaveFolder, "Scores2_1.txt")));
+			Assert.False(File.Exists(Path.Combine(SaveFolder, "Scores2_1.txt")));
 		}
 	
 		[Fact]
 		public void DemonThatLosesThePlayerSearchesWalksItsChaseBackAndPatrols()
 		{
-			string output = GameRun.Run(kStartDemo + "#centre\nwait 0.1\n#near\nwait 1\n#away\nwait 1\nwait 8\nwait 6\n",
+			string output = Run(StartDemo + "#centre\nwait 0.1\n#near\nwait 1\n#away\nwait 1\nwait 8\nwait 6\n",
 				Place("#centre", 0, 0, 0), Place("#near", -5, -14, -90), Place("#away", 17, 17, 0));
 
 			// It runs east after the player, searches where it lost it, walks west back to where the chase began, then patrols east again.
-			GameRun.InOrder(output, "Demon plays Run\n", "Demon plays Idle1\n", "Demon plays Walk\n", "sound DemonFootStep at (-13.", "sound DemonFootStep at (-12.");
+			InOrder(output, "Demon plays Run\n", "Demon plays Idle1\n", "Demon plays Walk\n", "sound DemonFootStep at (-13.", "sound DemonFootStep at (-12.");
 			Assert.DoesNotContain("Demon plays Attack", output);
 		}
 
@@ -68,11 +60,11 @@ namespace ScaryGame.Tests
 					Player.Position = Player.Position + new TVector3(0, 0, 5);
 				}
 			};
-			string input = kStartDemo + "#centre\nwait 0.1\n#near\n" + string.Concat(System.Linq.Enumerable.Repeat("#dodge\nwait 0.1\n", 40)) + "#damage\n";
-			string output = GameRun.Run(input, Place("#centre", 0, 0, 0), Place("#near", -6, -13, -90), ("#dodge", dodge), ("#damage", () => damage = Player.Damage));
+			string input = StartDemo + "#centre\nwait 0.1\n#near\n" + string.Concat(System.Linq.Enumerable.Repeat("#dodge\nwait 0.1\n", 40)) + "#damage\n";
+			string output = Run(input, Place("#centre", 0, 0, 0), Place("#near", -6, -13, -90), ("#dodge", dodge), ("#damage", () => damage = Player.Damage));
 
 			Assert.True(moved);
-			GameRun.InOrder(output, "Demon plays Attack\n", "sound DemonAttack at ");
+			InOrder(output, "Demon plays Attack\n", "sound DemonAttack at ");
 			Assert.Equal(0.0f, damage);
 			Assert.DoesNotContain("rumble left 1.00", output);
 		}
@@ -87,14 +79,14 @@ namespace ScaryGame.Tests
 				TVector3 toGhost = Ghost.Position - Player.Position;
 				Camera.LookHorizontal(toGhost.AngleXZ, false);
 			};
-			string output = GameRun.Run(kStartDemo + "#centre\nwait 0.5\n#face\nwait 6\n",
+			string output = Run(StartDemo + "#centre\nwait 0.5\n#face\nwait 6\n",
 				Place("#centre", 0, 0, 0), ("#face", face));
 
 			// Beside the player (forward is +Z), on the floor, at the stalk distance for a third of the Bibles found.
 			Assert.Equal(6.67f, Math.Abs(first.X), 2);
 			Assert.Equal(0.0f, first.Y);
 			Assert.Equal(0.0f, first.Z, 2);
-			GameRun.InOrder(output, "sound DemonRoarShort1 at ", "Ghost plays Attack\nmodel FlashLightModel hidden\n", "sound DemonRoarLong at ",
+			InOrder(output, "sound DemonRoarShort1 at ", "Ghost plays Attack\nmodel FlashLightModel hidden\n", "sound DemonRoarLong at ",
 				"rumble left 1.00 for 200 ms\nsound DemonAttack at ");
 		}
 
@@ -102,7 +94,7 @@ namespace ScaryGame.Tests
 		public void GhostTeleportsToTheFreeSideNearAWallAndHidesWhenNotSeen()
 		{
 			TVector3 beside = new TVector3(), again = new TVector3();
-			string output = GameRun.Run(kStartDemo + "#bible\nwait 0.1\n#wall\nwait 0.5\n#beside\n#turn\nwait 0.5\n#again\n",
+			string output = Run(StartDemo + "#bible\nwait 0.1\n#wall\nwait 0.5\n#beside\n#turn\nwait 0.5\n#again\n",
 				Place("#bible", 0, 0, 0), Place("#wall", -17, 0, 0), ("#beside", () => beside = Ghost.Position),
 				Place("#turn", 10, 0, 0), ("#again", () => again = Ghost.Position));
 
@@ -116,10 +108,10 @@ namespace ScaryGame.Tests
 		[Fact]
 		public void DamageShowsOnTheDisplayAndRumblesButNotWhileFrozen()
 		{
-			string output = GameRun.Run(kStartDemo + "#hit\nwait 0.2\n#freeze\n#hit\nwait 0.1\n",
+			string output = Run(StartDemo + "#hit\nwait 0.2\n#freeze\n#hit\nwait 0.1\n",
 				("#hit", () => Player.IncreaseDamage(0.5f)), ("#freeze", () => Player.Freeze(new TVector3(0, 1, 5))));
 
-			GameRun.InOrder(output, "PlayerDisplay.Fire colour (1.00, 1.00, 1.00) alpha 0.35\nmodel Sky1 emissive (0.91, 0.40, 0.40)\nrumble left 1.00 for 200 ms\n",
+			InOrder(output, "PlayerDisplay.Fire colour (1.00, 1.00, 1.00) alpha 0.35\nmodel Sky1 emissive (0.91, 0.40, 0.40)\nrumble left 1.00 for 200 ms\n",
 				"PlayerDisplay.Fire texture gui\\textures\\fire\\fire02\n", "rumble left off\n", "model FlashLightModel hidden\n", "rumble left 1.00 for 200 ms\n");
 			Assert.DoesNotContain("alpha 0.70", output);
 		}

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Engine;
+using Engine.Graphics;
+using Engine.Logic.API;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,6 +16,18 @@ namespace ScaryGame.Tests
 	/// </summary>
 	internal static class GameRun
 	{
+		public const string StartDemo = "key Enter\nkey Enter\n";
+
+		public static CLocalCharacter Player { get { return World.GetEntityAs<CLocalCharacter>(1); } }
+
+		public static IFirstPersonShooterCamera Camera { get { return CameraManager.GetCamera<IFirstPersonShooterCamera>("FirstPerson"); } }
+
+		/// <summary>A hook that places the player, looking along the given heading in degrees (0 is +Z).</summary>
+		public static (string, Action) Place(string marker, float x, float z, float heading = 0.0f)
+		{
+			return (marker, () => { Player.Position = new TVector3(x, 0, z); Camera.LookHorizontal(new TAngle(heading, TAngle.EUnits.Degrees), false); });
+		}
+
 		public static string SaveFolder { get { return Path.Combine(AppContext.BaseDirectory, "Saves"); } }
 
 		public static void ClearSaves()

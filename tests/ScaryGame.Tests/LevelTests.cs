@@ -8,31 +8,16 @@ using Engine.Logic.API;
 using Engine.Physics.API;
 using Xunit;
 
+using static ScaryGame.Tests.GameRun;
+
 namespace ScaryGame.Tests
 {
 	public class LevelTests
 	{
-		private const string kStartDemo = "key Enter\nkey Enter\n";
-
-		private static CLocalCharacter Player { get { return World.GetEntityAs<CLocalCharacter>(1); } }
-
-		private static (string, System.Action) Place(string marker, float x, float z)
-		{
-			return (marker, () => Player.Position = new TVector3(x, 0, z));
-		}
-
-		private static IFirstPersonShooterCamera Camera { get { return CameraManager.GetCamera<IFirstPersonShooterCamera>("FirstPerson"); } }
-
-		/// <summary>Places the player and turns it to look along +Z.</summary>
-		private static (string, System.Action) PlaceNorth(string marker, float x, float z)
-		{
-			return (marker, () => { Player.Position = new TVector3(x, 0, z); Camera.LookHorizontal(new TAngle(), false); });
-		}
-
 		[Fact]
 		public void DemoStartsTheMediumLevelOnASpawnPointFacingTheCentre()
 		{
-			string output = GameRun.Run(kStartDemo + "wait 0.1\n");
+			string output = Run(StartDemo + "wait 0.1\n");
 
 			Assert.Contains("open SinglePlayerGameMode\nopen LoadingScreen\nopen BlackScreen\nLoadingScreen.Description \"Demo\"\nlevel Medium Loading\n", output);
 			Assert.Contains("close LoadingScreen\nclose BlackScreen\nlevel Medium Playing\nPlayerDisplay.Message: \"  Find the 3 Bibles\"\nPlayerDisplay.Message shown\nsound LevelIntro\n", output);
@@ -45,15 +30,15 @@ namespace ScaryGame.Tests
 		[Fact]
 		public void FindingEveryBibleCompletesTheLevelWithResultsAndScores()
 		{
-			GameRun.ClearSaves();
-			string output = GameRun.Run(kStartDemo + "#1\nwait 0.1\n#2\nwait 0.1\n#2\nwait 0.1\n#3\nwait 5\nkey Enter\nkey Enter\nwait 0.1\nkey Escape\nkey Down\nkey Down\nkey Enter\nkey Enter\n",
+			ClearSaves();
+			string output = Run(StartDemo + "#1\nwait 0.1\n#2\nwait 0.1\n#2\nwait 0.1\n#3\nwait 5\nkey Enter\nkey Enter\nwait 0.1\nkey Escape\nkey Down\nkey Down\nkey Enter\nkey Enter\n",
 				Place("#1", 0, 0), Place("#2", -10, 5), Place("#3", 10, 5));
 
 			Assert.Contains("PlayerDisplay.Message: \"  2 Bibles left to find\"\nsound Bible\n", output);
 			Assert.Contains("PlayerDisplay.Message: \"    One Bible left to find\"\nsound Bible\n", output);
 			// The Bible already found counts once.
 			Assert.Single(Regex.Matches(output, "One Bible left"));
-			GameRun.InOrder(output, "sound Bible\nlevel Medium Finishing\n", "open BlackScreen\n", "level Medium Results\n");
+			InOrder(output, "sound Bible\nlevel Medium Finishing\n", "open BlackScreen\n", "level Medium Results\n");
 			Assert.Contains("level Medium Results\nprofile Player saved\nopen LevelResultsDialog\nopen Epilogue\n", output);
 			Assert.Contains("LevelResultsDialog.LevelCompleted \"Level completed\"\nLevelResultsDialog.GameOver hidden\nLevelResultsDialog.Name1 \"Player\"\nLevelResultsDialog.Score1 \"Bibles found: 3 / 3\"\n", output);
 			Assert.Contains("close Epilogue\nclose LevelResultsDialog\nclose PlayerDisplay\nclose SinglePlayerGameMode\nopen SinglePlayerMenu\n", output);
@@ -62,7 +47,7 @@ namespace ScaryGame.Tests
 			Assert.Matches("ScoreBoardScreen.Description: \"Medium: find 3 Bibles\"\nScoreBoardScreen.Row1: \"  1   Player             0:00\\.\\d\\d\\d\"", output);
 
 			// The level reached is saved with the profile and loaded at the next start.
-			GameRun.Run("");
+			Run("");
 			Assert.Equal(2, Engine.Input.API.ControllerManager.GetProfileData<CProfileData>(Engine.Input.EControllerId.One).LevelReached);
 		}
 	
@@ -70,12 +55,12 @@ namespace ScaryGame.Tests
 		public void PlayerWalksRunsLooksAndChangesCamera()
 		{
 			float lightY = 0, bob = 0;
-			string output = GameRun.Run(kStartDemo + "#north\nkey W down\nwait 0.2\n#bob\nwait 0.8\nkey Space down\nwait 1\n#light\nkey Space up\nkey W up\nwait 0.1\nmouse left down\nmouse 30 0\nmouse 0 30\nwait 0.1\n#look\nkey Tab\nkey W down\nwait 0.5\n",
-				PlaceNorth("#north", 0, -15), ("#bob", () => bob = Camera.Position.Y), ("#light", () => lightY = SceneManager.GetLight("FlashLight").Transform.Forward.Y),
+			string output = Run(StartDemo + "#north\nkey W down\nwait 0.2\n#bob\nwait 0.8\nkey Space down\nwait 1\n#light\nkey Space up\nkey W up\nwait 0.1\nmouse left down\nmouse 30 0\nmouse 0 30\nwait 0.1\n#look\nkey Tab\nkey W down\nwait 0.5\n",
+				Place("#north", 0, -15), ("#bob", () => bob = Camera.Position.Y), ("#light", () => lightY = SceneManager.GetLight("FlashLight").Transform.Forward.Y),
 				("#look", () => Assert.True(Camera.LookAtVector.Y < -0.05f)));
 
 			// Walking covers 2 units a second, running 5.
-			GameRun.InOrder(output, "Player at (0.00, 0.00, -12.93) heading 0\n", "rumble right 0.15 for 0 ms\n",
+			InOrder(output, "Player at (0.00, 0.00, -12.93) heading 0\n", "rumble right 0.15 for 0 ms\n",
 				"Player at (0.00, 0.00, -7.87) heading 0\n", "rumble right off\n", "Player at (0.00, 0.00, -7.70) heading 0\n", "Player at (0.00, 0.00, -7.70) heading -11\n",
 				"camera Free\n", "Player at (0.00, 0.00, -7.70) heading 0\n");
 			Assert.Contains("sound PlayerFootStep\n", output);
@@ -88,7 +73,7 @@ namespace ScaryGame.Tests
 		public void InvertedYAxisLooksUpWhereTheMouseLooksDown()
 		{
 			float lookY = 0;
-			GameRun.Run("#invert\n" + kStartDemo + "mouse left down\nmouse 0 30\n#look\n",
+			Run("#invert\n" + StartDemo + "mouse left down\nmouse 0 30\n#look\n",
 				("#invert", () => ControllerManager.GetProfileData<CProfileData>(EControllerId.One).InvertYAxis = 1), ("#look", () => lookY = Camera.LookAtVector.Y));
 
 			Assert.True(lookY > 0.05f);
@@ -97,8 +82,8 @@ namespace ScaryGame.Tests
 		[Fact]
 		public void EnduranceDrainsWhileRunningAndComesBack()
 		{
-			string output = GameRun.Run(kStartDemo + "#north\nkey Space down\nkey W down\nwait 2\n#run\nwait 1\nkey W up\nkey Space up\nwait 5\n",
-				PlaceNorth("#north", 0, -19), PlaceNorth("#run", 0, -19));
+			string output = Run(StartDemo + "#north\nkey Space down\nkey W down\nwait 2\n#run\nwait 1\nkey W up\nkey Space up\nwait 5\n",
+				Place("#north", 0, -19), Place("#run", 0, -19));
 
 			System.Collections.Generic.List<float> beats = new System.Collections.Generic.List<float>();
 			foreach (Match m in Regex.Matches(output, @"sound HeartBeat volume ([\d.]+)"))
@@ -109,18 +94,21 @@ namespace ScaryGame.Tests
 			Assert.True(peak > 2 && peak < beats.Count - 2);
 			Assert.True(beats[0] < beats[peak] && beats[beats.Count - 1] < beats[peak]);
 			// Full speed (5 a second) while endurance is above 0.5; in the third second it falls toward walking speed.
-			GameRun.InOrder(output, "Player at (0.00, 0.00, -8.83) heading 0\n", "Player at (0.00, 0.00, -14.16) heading 0\n");
+			InOrder(output, "Player at (0.00, 0.00, -8.83) heading 0\n", "Player at (0.00, 0.00, -14.16) heading 0\n");
 		}
 
 		[Fact]
 		public void DemoSensorOffersThePurchaseAndAPurchaseOpensTheBarrier()
 		{
-			string output = GameRun.Run(kStartDemo + "#sensor\nwait 0.1\npad Y\nwait 0.5\npad Y\n#barrier\nkey W down\nwait 1\nkey W up\n#buy\nkey Enter\nkey W down\nwait 1\n",
-				Place("#sensor", 0, 8), PlaceNorth("#barrier", 0, 9), ("#buy", CPlatform.Purchase));
+			string output = Run(StartDemo + "#sensor\nwait 0.1\npad Y\n#deny\npad Y\nkey Escape\nwait 0.5\npad Y\n#barrier\nkey W down\nwait 1\nkey W up\n#buy\nkey Enter\nkey W down\nwait 1\n",
+				Place("#sensor", 0, 8), Place("#barrier", 0, 9), ("#buy", CPlatform.Purchase),
+				("#deny", () => ((CController)ControllerManager.GetActiveController(0)).CanPurchase = false));
 
-			GameRun.InOrder(output, "PlayerDisplay.Purchase shown\n", "marketplace for One: not purchased\n", "PlayerDisplay.Purchase hidden\n",
+			InOrder(output, "PlayerDisplay.Purchase shown\n", "marketplace for One: not purchased\n", "open PurchaseNotAllowedDialog\n", "close PurchaseNotAllowedDialog\n", "PlayerDisplay.Purchase hidden\n",
 				"Player at (0.00, 0.00, 9.60)", "open PurchaseConfirmationDialog\n", "close PurchaseConfirmationDialog\n", "Player at (0.00, 0.00, 11.67)");
+			// Once the hint is gone, Y buys nothing.
 			Assert.Single(Regex.Matches(output, "marketplace"));
+			Assert.Single(Regex.Matches(output, "open PurchaseNotAllowedDialog"));
 			Assert.Single(Regex.Matches(output, "Purchase shown"));
 		}
 
@@ -128,7 +116,7 @@ namespace ScaryGame.Tests
 		public void PurchasedGameLoadsWithoutTheDemoBarrier()
 		{
 			bool blocked = true;
-			string output = GameRun.Run("#buy\nkey Enter\nkey Enter\nkey Down\nkey Enter\n#sensor\nwait 0.1\n#ray\n",
+			string output = Run("#buy\nkey Enter\nkey Enter\nkey Down\nkey Enter\n#sensor\nwait 0.1\n#ray\n",
 				("#buy", CPlatform.Purchase), Place("#sensor", 0, 8),
 				("#ray", () => blocked = Simulator.CollisionDetector.RayIntersectsAnything(new TVector3(0, 1, 8), new TVector3(0, 0, 1), 5)));
 
@@ -140,14 +128,14 @@ namespace ScaryGame.Tests
 		[Fact]
 		public void PauseHoldsTheLevelAppliesOptionsOnResumeAndQuitReturnsToTheMenu()
 		{
-			string output = GameRun.Run(kStartDemo + "#north\nkey Escape\nkey W down\nwait 1\nkey W up\nkey Enter\nkey Down\nkey Down\nkey Down\nkey Right\nkey Escape\nkey Escape\nmouse left down\nmouse 30 0\nwait 0.1\npad Start\nkey Down\nkey Enter\n",
-				PlaceNorth("#north", 0, -15));
+			string output = Run(StartDemo + "#north\nkey Escape\nkey W down\nwait 1\nkey W up\nkey Enter\nkey Down\nkey Down\nkey Down\nkey Right\nkey Escape\nkey Escape\nmouse left down\nmouse 30 0\nwait 0.1\npad Start\nkey Down\nkey Enter\n",
+				Place("#north", 0, -15));
 
-			GameRun.InOrder(output, "open PauseMenu\n", "Player at (0.00, 0.00, -15.00) heading ", "open OptionsScreen\n", "OptionsScreen.AimingSensitivityX = High\n",
+			InOrder(output, "open PauseMenu\n", "Player at (0.00, 0.00, -15.00) heading ", "open OptionsScreen\n", "OptionsScreen.AimingSensitivityX = High\n",
 				"close OptionsScreen\nprofile Player saved\nclose PauseMenu\n", "Player at (0.00, 0.00, -15.00) heading -23\n",
 				"open PauseMenu\n", "PauseMenu focus Quit\nclose PlayerDisplay\nclose SinglePlayerGameMode\nopen SinglePlayerMenu\n", "close PauseMenu\n");
 			Assert.DoesNotContain("FootStep", output);
-			GameRun.ClearSaves();
+			ClearSaves();
 		}
 	}
 }
