@@ -371,6 +371,7 @@ namespace Engine.Games.Action
 		private readonly List<CEntity> mSubEntities = new List<CEntity>();
 		private readonly HashSet<CTrigger> mInsideTriggers = new HashSet<CTrigger>();
 		private readonly CBotGuide mBotGuide = new CBotGuide();
+		private readonly int mMaterial;
 		private float mAnimationTime;
 		private TVector3 mForward = new TVector3(0, 0, 1);
 
@@ -406,6 +407,7 @@ namespace Engine.Games.Action
 			XElement template = param.Template.Element;
 			CapsuleRadius = Host.FloatAttr(template, "CapsuleRadius");
 			CapsuleHeight = Host.FloatAttr(template, "CapsuleHeight");
+			mMaterial = (int)Host.FloatAttr(template, "Material");
 			foreach (XElement e in template.Elements("Animation"))
 			{
 				mAnimations[(int)Host.FloatAttr(e, "Id")] = new TAnimation
@@ -531,11 +533,10 @@ namespace Engine.Games.Action
 				Position += step;
 				return;
 			}
-			int material = (int)Host.FloatAttr(CharacterTemplate.Element, "Material");
 			TVector3 position = Position;
 			foreach (TVector3 axis in new[] { new TVector3(step.X, 0, 0), new TVector3(0, step.Y, 0), new TVector3(0, 0, step.Z) })
 			{
-				if (!Simulator.Blocked(material, CapsuleBox(position + axis)))
+				if (!Simulator.Blocked(mMaterial, CapsuleBox(position + axis)))
 				{
 					position += axis;
 				}
