@@ -416,12 +416,9 @@ namespace ScaryGame {
 
 		protected override void OnIncreasedDamage() {
 			base.OnIncreasedDamage();
-			// While frozen, the damage overlay is left as it is, but the rumble still plays.
-			if (!mFrozen) {
-				CPlayerDisplay pd = Display as CPlayerDisplay;
-				if (pd != null) {
-					pd.UpdateDamageDisplay(Damage);
-				}
+			CPlayerDisplay pd = Display as CPlayerDisplay;
+			if (pd != null) {
+				pd.UpdateDamageDisplay(Damage);
 			}
 			ApplyImpactRumble();
 		}

@@ -282,7 +282,7 @@ namespace ScaryGame {
 				position.Y -= factor * 0.9f;
 				camera.Position = position;
 
-				camera.Roll(new TAngle(55.0f * factor, TAngle.EUnits.Radians), false);
+				camera.Roll(new TAngle(55.0f * factor, TAngle.EUnits.Degrees), false);
 			}
 		}
 	}

@@ -19,19 +19,23 @@ namespace ScaryGame.Tests
 		public void DemonHidesUntilABibleIsFoundThenChasesAttacksAndKills()
 		{
 			ClearSaves();
-			float eye = 0;
+			float eye = 0, roll = 0;
 			string output = Run(StartDemo + "wait 1\n#centre\nwait 0.1\n#near\nwait 8\nwait 4\n#fallen\nkey Enter\n",
-				Place("#centre", 0, 0, 0), Place("#near", -6, -13, -90), ("#fallen", () => eye = Camera.Position.Y));
+				Place("#centre", 0, 0, 0), Place("#near", -6, -13, -90), ("#fallen", () => { eye = Camera.Position.Y; roll = Camera.Rotation.Roll.Degrees; }));
 
 			InOrder(output, "Demon at (0.00, -100.00, 0.00)\n", "sound Bible\n", "Demon plays Walk\n",
 				"Demon plays Run\nsound DemonRoarLong at ", "Demon plays Attack\nmodel FlashLightModel hidden\n",
-				"sound DemonRoarShort1 at ", "rumble left 1.00 for 200 ms\nsound DemonAttack at ", "rumble left 1.00 for 200 ms\nsound DemonAttack at ",
+				// Each hit of the attack shows on the display (the Fire overlay and the red sky) and rumbles.
+				"sound DemonRoarShort1 at ", "PlayerDisplay.Fire colour (1.00, 1.00, 1.00) alpha 0.35\nmodel Sky1 emissive (0.91, 0.40, 0.40)\nrumble left 1.00 for 200 ms\nsound DemonAttack at ",
+				"PlayerDisplay.Fire texture gui\\textures\\fire\\fire02\n", "rumble left off\n",
+				"PlayerDisplay.Fire colour (1.00, 1.00, 1.00) alpha 0.70\nmodel Sky1 emissive (0.85, 0.00, 0.00)\nrumble left 1.00 for 200 ms\nsound DemonAttack at ",
 				"level Medium Finishing\n", "light FlashLight diffuse (0.72, 0.25, 0.25)\n", "level Medium Results\n",
 				"LevelResultsDialog.LevelCompleted hidden\nLevelResultsDialog.GameOver \"Game over\"\nLevelResultsDialog.Name1 \"Player\"\nLevelResultsDialog.Score1 \"Bibles found: 1 / 3\"\n",
 				"close LevelResultsDialog\n", "open SinglePlayerMenu\n");
 			Assert.DoesNotContain("open Epilogue", output);
-			// The camera fell 0.9 from its eye height of 1.6 over the finishing seconds.
+			// The camera fell 0.9 from its eye height of 1.6 and rolled to 55 degrees over the finishing seconds.
 			Assert.InRange(eye, 0.65f, 0.75f);
+			Assert.Equal(55.0f, roll, 1);
 			// No score is submitted for a lost level.
 			Assert.False(File.Exists(Path.Combine(SaveFolder, "Scores2_1.txt")));
 		}
@@ -103,17 +107,6 @@ namespace ScaryGame.Tests
 			Assert.Equal(0.0f, beside.Z, 2);
 			// Out of the player's sight it hides, and comes back beside the player where it stands now.
 			Assert.Equal(6.67f, Math.Abs(again.X - 10.0f), 2);
-		}
-
-		[Fact]
-		public void DamageShowsOnTheDisplayAndRumblesButNotWhileFrozen()
-		{
-			string output = Run(StartDemo + "#hit\nwait 0.2\n#freeze\n#hit\nwait 0.1\n",
-				("#hit", () => Player.IncreaseDamage(0.5f)), ("#freeze", () => Player.Freeze(new TVector3(0, 1, 5))));
-
-			InOrder(output, "PlayerDisplay.Fire colour (1.00, 1.00, 1.00) alpha 0.35\nmodel Sky1 emissive (0.91, 0.40, 0.40)\nrumble left 1.00 for 200 ms\n",
-				"PlayerDisplay.Fire texture gui\\textures\\fire\\fire02\n", "rumble left off\n", "model FlashLightModel hidden\n", "rumble left 1.00 for 200 ms\n");
-			Assert.DoesNotContain("alpha 0.70", output);
 		}
 	}
 }
