@@ -212,7 +212,7 @@ namespace ScaryGame
 			if ( mLocalCharacterData.mLevelProgress > 0.0f )
 			{
 				// Is it time to stalk yet?
-				if ( mAttackTimer.IsZero || SubStateMachine.CurrentStateLoopTime.FloatSeconds > delay )
+				if ( SubStateMachine.CurrentStateLoopTime.FloatSeconds > delay )
 				{
 					state = ESubState.Stalk;
 				}

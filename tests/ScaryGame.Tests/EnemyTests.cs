@@ -83,7 +83,7 @@ namespace ScaryGame.Tests
 				TVector3 toGhost = Ghost.Position - Player.Position;
 				Camera.LookHorizontal(toGhost.AngleXZ, false);
 			};
-			string output = Run(StartDemo + "#centre\nwait 0.5\n#face\nwait 6\n",
+			string output = Run(StartDemo + "#centre\nwait 24\n#face\nwait 6\n",
 				Place("#centre", 0, 0, 0), ("#face", face));
 
 			// Beside the player (forward is +Z), on the floor, at the stalk distance for a third of the Bibles found.
@@ -97,16 +97,20 @@ namespace ScaryGame.Tests
 		[Fact]
 		public void GhostTeleportsToTheFreeSideNearAWallAndHidesWhenNotSeen()
 		{
-			TVector3 beside = new TVector3(), again = new TVector3();
-			string output = Run(StartDemo + "#bible\nwait 0.1\n#wall\nwait 0.5\n#beside\n#turn\nwait 0.5\n#again\n",
-				Place("#bible", 0, 0, 0), Place("#wall", -17, 0, 0), ("#beside", () => beside = Ghost.Position),
-				Place("#turn", 10, 0, 0), ("#again", () => again = Ghost.Position));
+			TVector3 early = new TVector3(), beside = new TVector3(), hidden = new TVector3(), again = new TVector3();
+			string output = Run(StartDemo + "#bible\nwait 0.1\n#wall\n#early\nwait 24\n#beside\n#turn\nwait 0.5\n#hidden\nwait 23.5\n#again\n",
+				Place("#bible", 0, 0, 0), Place("#wall", -17, 0, 0), ("#early", () => early = Ghost.Position), ("#beside", () => beside = Ghost.Position),
+				Place("#turn", 17, 17, 0), ("#hidden", () => hidden = Ghost.Position), ("#again", () => again = Ghost.Position));
 
+			// It stays hidden for the stalk delay (23.3 seconds for a third of the Bibles found), from the start and after each hiding.
+			Assert.Equal(-100.0f, early.Y);
+			Assert.Equal(-100.0f, hidden.Y);
 			// The wall 3 units to the west blocks one side, so the ghost stands on the other.
 			Assert.Equal(-10.33f, beside.X, 2);
 			Assert.Equal(0.0f, beside.Z, 2);
-			// Out of the player's sight it hides, and comes back beside the player where it stands now.
-			Assert.Equal(6.67f, Math.Abs(again.X - 10.0f), 2);
+			// Out of the player's sight it hides, and comes back beside the player where it stands now, west of it, as the east wall is near.
+			Assert.Equal(10.33f, again.X, 2);
+			Assert.Equal(17.0f, again.Z, 2);
 		}
 	}
 }
