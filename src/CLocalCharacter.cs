@@ -201,8 +201,8 @@ namespace ScaryGame {
 
 		protected override void OnTrigger(CTrigger trigger) {
 			base.OnTrigger(trigger);
-			// Trigger 1 is a Bible pickup; it is disabled first so it can only be counted once.
-			if (trigger.Id == 1) {
+			// A Bible pickup is disabled first so it can only be counted once.
+			if (trigger.Id == (int) ETriggerId.Bible) {
 				trigger.Disable();
 				++mPickedItems;
 				ShowItemCounter();
