@@ -312,11 +312,11 @@ namespace ScaryGame
 
 			PlayAnimation( (int)EAnimationId.Attack, false );
 			
-			CGameCharacter closestCharacter = Engine.Logic.API.World.GetEntityAs<CGameCharacter>( mLocalCharacterData.mEntityId );
-			if ( closestCharacter != null )
+			CGameCharacter localCharacter = Engine.Logic.API.World.GetEntityAs<CGameCharacter>( mLocalCharacterData.mEntityId );
+			if ( localCharacter != null )
 			{
 				// Freezes the player looking at the ghost's head for the scare.
-				closestCharacter.Freeze( HeadPosition );
+				localCharacter.Freeze( HeadPosition );
 			}
 		}
 
@@ -355,10 +355,10 @@ namespace ScaryGame
 
 				case 1:
 				{
-					CGameCharacter closestCharacter = Engine.Logic.API.World.GetEntityAs<CGameCharacter>( mLocalCharacterData.mEntityId );
-					if ( closestCharacter != null )
+					CGameCharacter localCharacter = Engine.Logic.API.World.GetEntityAs<CGameCharacter>( mLocalCharacterData.mEntityId );
+					if ( localCharacter != null )
 					{
-						closestCharacter.IncreaseDamage( CharacterParams.BotParams.AttackDamage );
+						localCharacter.IncreaseDamage( CharacterParams.BotParams.AttackDamage );
 					}
 
 					// Play the sound
@@ -382,8 +382,8 @@ namespace ScaryGame
 			TVector3 position = mHidePosition;
 
 			int iSign = CMath.GetRandomBool() ? 1 : -1;
-			TVector3 leftVector = mLocalCharacterData.mForwardVector;
-			TVector3 rightVector = leftVector.Cross( new TVector3( 0, 1, 0 ) ) * iSign;
+			TVector3 forwardVector = mLocalCharacterData.mForwardVector;
+			TVector3 rightVector = forwardVector.Cross( new TVector3( 0, 1, 0 ) ) * iSign;
 			TVector3 headPosition = mLocalCharacterData.mPosition;
 			
 			TVector3 rayOrigin = headPosition;
@@ -404,9 +404,9 @@ namespace ScaryGame
 				PlaceOnFloor( ref position );
 			}
 			// Failed, let's try to teleport behind the game character
-			else if ( ValidTeleportPosition( rayOrigin, -leftVector, distance ) )
+			else if ( ValidTeleportPosition( rayOrigin, -forwardVector, distance ) )
 			{
-				position = rayOrigin - leftVector * distance;
+				position = rayOrigin - forwardVector * distance;
 				PlaceOnFloor( ref position );
 			}
 
@@ -457,8 +457,8 @@ namespace ScaryGame
 			float distance = delta.Length;
 
 			// View range grows with progress, unlike the delays and distances, which shrink.
-			float tooFarAway = CMath.Lerp( mViewDistanceMin, mViewDistanceMax, playerData.mLevelProgress );
-			if ( distance > tooFarAway )
+			float viewDistance = CMath.Lerp( mViewDistanceMin, mViewDistanceMax, playerData.mLevelProgress );
+			if ( distance > viewDistance )
 			{
 				return false;
 			}

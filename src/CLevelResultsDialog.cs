@@ -58,25 +58,25 @@ namespace ScaryGame {
 
 			// All slots up to the local-player maximum are visited so unused rows are hidden.
 			for (int i = 0; i < CLevelResults.kMaxNumLocalPlayers; ++i) {
-				CLabel label1 = (CLabel) GetWindow("Name" + (i + 1));
-				CLabel label2 = (CLabel) GetWindow("Score" + (i + 1));
-				CLabel label3 = (CLabel) GetWindow("Time" + (i + 1));
+				CLabel nameLabel = (CLabel) GetWindow("Name" + (i + 1));
+				CLabel scoreLabel = (CLabel) GetWindow("Score" + (i + 1));
+				CLabel timeLabel = (CLabel) GetWindow("Time" + (i + 1));
 				if (i < results.NumEntries) {
 					CLevelResults.TEntry entry = results.GetEntry(i);
 					
-					ShowLabel(label1, true, entry.mPlayerName);
-					ShowLabel(label2, true, string.Format("Bibles found: {0} / {1}", entry.mScore, entry.mMaxScore));
+					ShowLabel(nameLabel, true, entry.mPlayerName);
+					ShowLabel(scoreLabel, true, string.Format("Bibles found: {0} / {1}", entry.mScore, entry.mMaxScore));
 
 					int hours, minutes, seconds;
 					entry.mTime.GetAsStopWatch(out hours, out minutes, out seconds);
 						
 					// Hours are not shown, so runs of an hour or more show only their minutes
 					// within the hour.
-					ShowLabel(label3, true, string.Format("  Total time: {0}m {1}s", minutes, seconds));
+					ShowLabel(timeLabel, true, string.Format("  Total time: {0}m {1}s", minutes, seconds));
 				} else {
-					ShowLabel(label1, false, null);
-					ShowLabel(label2, false, null);
-					ShowLabel(label3, false, null);
+					ShowLabel(nameLabel, false, null);
+					ShowLabel(scoreLabel, false, null);
+					ShowLabel(timeLabel, false, null);
 				}
 			}
 		}

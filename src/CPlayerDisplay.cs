@@ -60,11 +60,11 @@ namespace ScaryGame {
 			CWindow window = GetWindow("Fire");
 			if (window != null) {
 				// Each texture is held for two updates before moving on through all 15 in a loop.
-				int textIndex = (mFireCounter / 2) % mFireTextures.Length;
+				int textureIndex = (mFireCounter / 2) % mFireTextures.Length;
 				// The texture is assigned only when the frame index changes.
-				if (textIndex != mTextureIndex) {
-					window.TextureName = mFireTextures[textIndex];
-					mTextureIndex = textIndex;
+				if (textureIndex != mTextureIndex) {
+					window.TextureName = mFireTextures[textureIndex];
+					mTextureIndex = textureIndex;
 				}
 				++mFireCounter;
 			}
