@@ -125,11 +125,10 @@ namespace ScaryGame
 
                     TColor startC = new TColor(0.95f, 0.95f, 0.75f);
                     TColor endC = new TColor(0.72f, 0.25f, 0.25f);
-                    float factor = mColorFactor;
 
                     // Factor 0 gives the warm white, 1 the red tint; 0.5 gives about (0.835, 0.6,
                     // 0.5).
-                    mLight.DiffuseColor = TColor.Lerp(startC, endC, factor);
+                    mLight.DiffuseColor = TColor.Lerp(startC, endC, mColorFactor);
                 }
             }
         }

@@ -45,11 +45,10 @@ namespace ScaryGame
 				if (arena.GetSceneryModelBoneTransform(mBoneNames[boneIndex], ref transform))
 				{
 					// Set the player always facing the centre of the scene
-					Vector3 facing = transform.Translation;
 					// Negating the position points from the spawn point back to the world origin,
 					// taken as the scene centre; zeroing Y keeps the player upright. A spawn point
 					// straight above the origin gives a zero vector here.
-					Vector3 target = -facing;
+					Vector3 target = -transform.Translation;
 					target.Y = 0;
 
 					// Create a new world matrix for the player

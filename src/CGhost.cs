@@ -384,9 +384,8 @@ namespace ScaryGame
 			int iSign = CMath.GetRandomBool() ? 1 : -1;
 			TVector3 forwardVector = mLocalCharacterData.mForwardVector;
 			TVector3 rightVector = forwardVector.Cross( new TVector3( 0, 1, 0 ) ) * iSign;
-			TVector3 headPosition = mLocalCharacterData.mPosition;
 			
-			TVector3 rayOrigin = headPosition;
+			TVector3 rayOrigin = mLocalCharacterData.mPosition;
 			// Rays start at three quarters of the player's capsule height, matching the head
 			// height used for sight checks.
 			rayOrigin.Y += mLocalCharacterData.mCapsuleHeight * 0.75f;

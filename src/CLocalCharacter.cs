@@ -324,7 +324,6 @@ namespace ScaryGame {
 
 		protected override void OnEnterFinishedState() {
 			base.OnEnterFinishedState();
-			CDialog dialog = Display;
 		}
 
 		protected override int OnLoopFinishedState(TTime elapsed) {
@@ -385,7 +384,7 @@ namespace ScaryGame {
 			get {
 				// Dividing by at least 1 avoids a division by zero when the target is 0.
 				int target = CMath.Max(mTargetItems, 1);
-				return CMath.Clamp((float) mPickedItems / (float) target, 0.0f, 1.0f);
+				return CMath.Clamp((float) mPickedItems / target, 0.0f, 1.0f);
 			}
 		}
 

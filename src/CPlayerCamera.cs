@@ -11,7 +11,6 @@ using Engine.Physics;
 using Engine.Physics.API;
 using Engine.Gui;
 
-using PhyVector3 = Engine.TVector3;
 using XnaMatrix = Microsoft.Xna.Framework.Matrix;
 using XnaVector3 = Microsoft.Xna.Framework.Vector3;
 using XnaQuaternion = Microsoft.Xna.Framework.Quaternion;
@@ -97,8 +96,7 @@ namespace ScaryGame {
 			mSineDistance = 0.0f;
 			mCurrentCamera = 0;
 
-			int index = 0;
-			IFirstPersonShooterCamera camera = GetFirstPersonShooterCamera(index);
+			IFirstPersonShooterCamera camera = GetFirstPersonShooterCamera(mCurrentCamera);
 			if (camera != null) {
 				CameraManager.EnableCamera(camera, true);
 				camera.ListenerIndex = mListenerIndex;
@@ -277,7 +275,7 @@ namespace ScaryGame {
 		public void Fall(float factor) {
 			IFirstPersonShooterCamera camera = GetFirstPersonShooterCamera(mCurrentCamera);
 			if (camera != null && camera.Enabled) {
-				PhyVector3 position = camera.Position;
+				TVector3 position = camera.Position;
 				// At full factor the camera drops 0.9 units from where it was.
 				position.Y -= factor * 0.9f;
 				camera.Position = position;
